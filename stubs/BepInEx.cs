@@ -113,10 +113,7 @@ namespace BepInEx.Configuration
             set
             {
                 this.value = value;
-                if (ConfigFile.SaveOnConfigSet)
-                {
-                    ConfigFile.Save();
-                }
+                ConfigFile.SaveIfSaveOnConfigSet();
             }
         }
 
@@ -170,11 +167,16 @@ namespace BepInEx.Configuration
             var value = TryGetValue(section, key, out var text) ? ConfigEntry<T>.Parse(text) : defaultValue;
             var entry = new ConfigEntry<T>(this, section, key, description, value);
             Entries.Add(entry);
+            SaveIfSaveOnConfigSet();
+            return entry;
+        }
+
+        internal void SaveIfSaveOnConfigSet()
+        {
             if (SaveOnConfigSet)
             {
                 Save();
             }
-            return entry;
         }
 
         public void Save()
