@@ -63,6 +63,8 @@ namespace MOARChests
 
                 // Change the chest height when the game adds the chests
                 PrefabManager.OnPrefabsRegistered += MakeChestsConfigurable;
+                // and again when a server's settings arrive, which may be after that
+                SynchronizationManager.OnConfigurationSynchronized += (obj, attr) => MakeChestsConfigurable();
             }
             else
             {
@@ -273,9 +275,9 @@ namespace MOARChests
             }
             finally
             {
-                // Unsubscribing in finally makes the row heights apply once per session, even if a
+                // Unsubscribing in finally makes the registration apply the row heights once, even if a
                 // lookup failed, so later registrations never reapply them and a height change
-                // needs a restart.
+                // needs a restart, unless a server's config sync brings it.
                 PrefabManager.OnPrefabsRegistered -= MakeChestsConfigurable;
             }
         }

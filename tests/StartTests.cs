@@ -1,9 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using BepInEx.Bootstrap;
+using Jotunn.Managers;
 using Xunit;
 
-// Each test runs the built start as its own process in a new empty folder, as a player would.
+// Each test runs the built start as its own process in a new empty folder, as a player would,
+// but the last, which joins a server after the prefabs are registered, as the game does.
 public class StartTests : IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory().FullName;
@@ -81,5 +85,16 @@ public class StartTests : IDisposable
         var config = File.ReadAllText(ConfigPath);
         Assert.Matches(@"\[1.2 Steel Chest\]\s+## Steel Chest\s+Number of Rows = 20", config);
         Assert.Matches(@"\[1.4 Kings Chest\]\s+## Kings Chest\s+Number of Rows = 2\s", config);
+    }
+
+    [Fact]
+    public void ServersRowsReachTheChestsWhenItsSyncComesAfterTheirRegistration()
+    {
+        Directory.SetCurrentDirectory(folder);
+        File.WriteAllText("server.cfg", "[1.2 Steel Chest]\nNumber of Rows = 20\n");
+        Chainloader.LoadPlugins(Assembly.Load("MOARChests"));
+        PrefabManager.RegisterPrefabs();
+        SynchronizationManager.JoinServer("server.cfg");
+        Assert.Equal(20, PrefabManager.Instance.GetPrefab("SteelChest_DoD").GetComponent<Container>().m_height);
     }
 }
